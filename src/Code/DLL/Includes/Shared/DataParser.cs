@@ -1,0 +1,107 @@
+using System;
+using System.Xml;
+using System.IO;
+ 
+namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
+{
+    public class DataParser
+    {
+        public XmlDocument mDoc = new XmlDocument();
+
+        public virtual string Load(string pFileName)
+        {
+            string erg;
+            if (!File.Exists(pFileName))
+            {
+                erg = "Datei [" + pFileName + "] nicht gefunden!";
+                return erg;
+            }
+            string profile_name;
+            try
+            {
+                mDoc = new XmlDocument();
+                mDoc.XmlResolver = null;
+                mDoc.Load(pFileName);
+                profile_name = Path.GetFileNameWithoutExtension(pFileName);
+            }
+            catch (Exception e)
+            {
+                erg = e.Message;
+                return erg;
+            }
+            erg = string.Empty;
+            return erg;
+        }
+
+        public string Load(StreamReader pResouceStreamReader)
+        {
+            string erg = pResouceStreamReader.ReadToEnd();
+            pResouceStreamReader.Close();
+            mDoc.LoadXml(erg);
+            return string.Empty;
+        }
+
+        public string GetAttrValue(XmlNode pNode, string pAttrName)
+        {
+            string attr_val = string.Empty;
+            if (pNode != null && pNode.Attributes[pAttrName] != null)
+            {
+                attr_val = pNode.Attributes[pAttrName].Value;
+            }
+            return attr_val;
+        }
+
+        public XmlNode SelectSingleNode(XmlNode pParentNode, string pSearchPattern)
+        {
+            try
+            {
+
+                String ns = mDoc.DocumentElement.GetNamespaceOfPrefix(string.Empty);
+                
+                XmlNamespaceManager nsmgr = new XmlNamespaceManager(mDoc.NameTable);
+                nsmgr.AddNamespace("ns", ns);
+                XmlNode mp = pParentNode.SelectSingleNode(pSearchPattern, nsmgr);
+                return mp;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public string SelectNodeValue(XmlNode pParentNode, string pSearchPattern)
+        {
+            try
+            {
+                String ns = mDoc.DocumentElement.GetNamespaceOfPrefix(string.Empty);
+                XmlNamespaceManager nsmgr = new XmlNamespaceManager(mDoc.NameTable);
+                nsmgr.AddNamespace("ns", ns);
+                XmlNode mp = pParentNode.SelectSingleNode(pSearchPattern, nsmgr);
+                if (mp != null)
+                {
+                    return mp.InnerText;
+                }
+                return string.Empty;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public XmlNodeList SelectNodes(XmlNode pParentNode, string pSearchPattern)
+        {
+            try
+            {
+                String ns = mDoc.DocumentElement.GetNamespaceOfPrefix(string.Empty);
+                XmlNamespaceManager nsmgr = new XmlNamespaceManager(mDoc.NameTable);
+                nsmgr.AddNamespace("ns", ns);
+                return pParentNode.SelectNodes(pSearchPattern, nsmgr);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+    }
+}

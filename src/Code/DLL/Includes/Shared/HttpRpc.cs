@@ -1,0 +1,332 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+
+namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
+{
+    public class RpcResponse  
+    {
+        private RpcDataBuilder mRpcDataBuilder = null;
+        private byte[] mResponseData = null;
+
+        public RpcErrors Status { get { return (RpcErrors)Enum.Parse(typeof(RpcErrors), mResponseData[mRpcDataBuilder.mResponseStatusPos].ToString()); } }
+        public byte RequestId { get { return mResponseData[mRpcDataBuilder.mResponseRpcRequestIdPos]; } }
+        public byte Modifier { get { return mResponseData[mRpcDataBuilder.mResponseRpcModifierPos]; } }
+        public byte[] ResponseData { get { return mResponseData; } }
+
+        private byte GetBitValue(byte pByteData, byte pBitPos, byte pBitLength)
+        {
+            byte pFilter = (byte)0;
+            byte pData = mResponseData[mRpcDataBuilder.mResponseDataDefPos];
+            for (int i = pBitPos; i < (pBitPos + pBitLength); i++)
+            {
+                pFilter += (byte)Math.Pow(2, i);
+            }
+            return (byte)(pData & pFilter);
+        }
+
+        public RpcDataTypes DataType 
+        { 
+            get {
+                byte bitval = GetBitValue(mResponseData[mRpcDataBuilder.mResponseDataDefPos], mRpcDataBuilder.mResponseDataTypePos, mRpcDataBuilder.mResponseDataTypeLength);
+                switch (bitval)
+                {
+                    case 0x00:
+                        return RpcDataTypes.Int8;
+
+                    case 0x01:
+                        return RpcDataTypes.UInt16;
+
+                    case 0x02:
+                        return RpcDataTypes.String;
+
+                    case 0x03:
+                        return RpcDataTypes.ByteArray;
+
+                }
+                return RpcDataTypes.String;
+            } 
+        }
+
+        public int ConversionFactor 
+        { 
+            get {
+                int bitval =  GetBitValue(mResponseData[mRpcDataBuilder.mResponseDataDefPos], mRpcDataBuilder.mResponseConversionFactorPos, mRpcDataBuilder.mResponseConversionFactorLength);
+                bitval >>= mRpcDataBuilder.mResponseConversionFactorPos;
+                return (int)Math.Pow(10, bitval);
+            } 
+        }
+
+        public Units Unit
+        { 
+            get {
+                int bitval =  GetBitValue(mResponseData[mRpcDataBuilder.mResponseDataDefPos], mRpcDataBuilder.mResponseUnitPos, mRpcDataBuilder.mResponseUnitLength);
+                bitval = bitval >> mRpcDataBuilder.mResponseUnitPos;
+
+                switch (bitval)
+                {
+                    case 0x00:
+                        return Units.None;
+
+                    case 0x01:
+                        return Units.VA;
+
+                    case 0x02:
+                        return Units.mVA;
+
+                    case 0x03:	
+                        return Units.µVA;
+
+                }
+                return Units.None;
+            } 
+        }
+
+        public Measures Measure
+        { 
+            get {
+                int bitval = GetBitValue(mResponseData[mRpcDataBuilder.mResponseDataDefPos], mRpcDataBuilder.mResponseMeasurePos, mRpcDataBuilder.mResponseMeasureLength);
+                bitval = bitval >> mRpcDataBuilder.mResponseMeasurePos;
+
+                switch (bitval)
+                {
+                    case 0x00 :  
+                        return Measures.None;
+
+                    case 0x01:
+                        return Measures.Voltage;
+
+
+                    case 0x02:
+                        return Measures.Current;
+
+
+                    case 0x03:
+                        return Measures.Temperature;
+                }
+                return Measures.None;
+            } 
+        }
+
+        public RpcResponse(RpcDataBuilder pRpcDataBuilder, byte[] pResponsedata)
+        {
+            mRpcDataBuilder = pRpcDataBuilder;
+            mResponseData = pResponsedata;
+        }
+
+        public string AsString()
+        {
+            byte[] bytes = new byte[mResponseData.Length - mRpcDataBuilder.mResponseHeaderLength];
+            Array.Copy(mResponseData, mRpcDataBuilder.mResponseHeaderLength, bytes, 0, bytes.Length);
+            return System.Text.Encoding.Default.GetString(bytes, 0, bytes.Length);
+        }
+
+        public short AsUInt16()
+        {
+            byte[] bytes = new byte[mResponseData.Length - mRpcDataBuilder.mResponseHeaderLength];
+            Array.Copy(mResponseData, mRpcDataBuilder.mResponseHeaderLength, bytes, 0, bytes.Length);
+            return BitConverter.ToInt16(bytes, 0);
+        }
+
+    }
+
+	public class HttpRpc : BaseRpc
+	{
+		private Uri mUri = null;
+		private string mUrl = null;
+		private byte[] mGetResponseCmd = null;
+		private System.Net.WebClient mWebClient = new System.Net.WebClient();
+
+		public HttpRpc(uint pMaxRequestTime, uint pMaxResponseTime)
+		{
+			mGetResponseCmd = this.RpcBuilder.BuildRpcCommand("GetResponse", null);
+			WebRequest.DefaultWebProxy = null;
+
+		}
+
+		public HttpRpc()
+		{
+			mGetResponseCmd = this.RpcBuilder.BuildRpcCommand("GetResponse", null);
+			WebRequest.DefaultWebProxy = null;
+		}
+
+		public override RpcErrors Send(byte[] pRpcData, 
+										uint pMaxResponseTime, 
+										out RpcResponse pRpcResponse)
+		{
+			return this.SendRpc(pRpcData, out pRpcResponse);
+		}
+
+		public override RpcErrors Send(byte[] pRpcData, 
+										out RpcResponse pRpcResponse)
+		{
+			return this.SendRpc(pRpcData, out pRpcResponse);
+		}
+
+		public override RpcErrors Authenticate(string pDeviceUrl)
+		{
+			RpcErrors ret = RpcErrors.RpcOK;
+			mUrl = pDeviceUrl;
+			mUri = new Uri(mUrl);
+			ServicePointManager.FindServicePoint(this.mUri).Expect100Continue = false;
+
+			mWebClient.Proxy = null;
+
+			try
+			{
+				byte[] randomNoCmd = this.RpcBuilder.BuildRpcCommand("RandomNo", null);
+				RpcResponse randomrResponse;
+				ret = SendRpc(randomNoCmd, out randomrResponse);
+				if (ret == RpcErrors.RpcOK)
+				{
+					byte[] randomNo = new byte[randomrResponse.ResponseData.Length - this.RpcBuilder.RpcResponseHeaderLength];
+					for (int i = this.RpcBuilder.RpcResponseHeaderLength; i < randomrResponse.ResponseData.Length; i++)
+					{
+						randomNo[i - this.RpcBuilder.RpcResponseHeaderLength] = (byte)~(randomrResponse.ResponseData[i]);
+					}
+					RpcResponse pResponse = null;
+					List<byte> inverseRandomCmd = new List<byte>(RpcBuilder.BuildRpcCommand("InverseRandomNo", null));
+					inverseRandomCmd.AddRange(randomNo);
+					inverseRandomCmd[1] = (byte)inverseRandomCmd.ToArray().Length;
+					ret = SendRpc(inverseRandomCmd.ToArray(), out pResponse);
+				}
+				else
+				{
+					return ret;
+				}
+			}
+			catch (Exception Ex)
+			{
+				string Err = Ex.Message;
+			}
+			return ret;
+		}
+
+		public override RpcErrors EnterTestMode()
+		{
+			byte[] enter = this.RpcBuilder.BuildRpcCommand("EnterTestMode", null);
+			RpcResponse resp;
+			return SendRpc(enter, out resp);
+		}
+
+		public override RpcErrors ExitTestMode()
+		{
+			byte[] exit = this.RpcBuilder.BuildRpcCommand("ExitTestMode", null);
+			RpcResponse resp;
+			return SendRpc(exit, out resp);
+		}
+
+		public override RpcErrors SendRequest(byte pRequestId, 
+											byte pModifier, 
+											byte[] pData, 
+											uint pMaxResponseTime, 
+											out RpcResponse pResponse)
+		{
+			pResponse = null;
+			return RpcErrors.RpcOK;
+		}
+
+		public override RpcErrors SendRequest(byte pRequestId, 
+											byte pModifier, 
+											byte[] pData, 
+											out RpcResponse pResponse)
+		{
+			pResponse = null;
+			return RpcErrors.RpcOK;
+		}
+
+		private RpcErrors GetResponse(out RpcResponse pResponse)
+		{
+			pResponse = null;
+			RpcErrors ret = RpcErrors.RpcOK;
+			byte[] responseData = null;
+			System.Diagnostics.Stopwatch pStopWatch = new System.Diagnostics.Stopwatch();
+			pStopWatch.Start();
+
+			do
+			{
+				responseData = mWebClient.UploadData(mUri, mGetResponseCmd);
+				pResponse = new RpcResponse(this.RpcBuilder, responseData);
+
+				if (responseData.Length > 0)
+				{
+					if (responseData.Length < 8)
+					{
+						ret = RpcErrors.DllInvalidResponseData;
+						return ret;
+					}
+					if (responseData[5] != (byte)RpcErrors.RpcBusy)
+					{
+						ret = (RpcErrors)Enum.ToObject(typeof(RpcErrors), responseData[5]);
+						return ret;
+					}
+					System.Threading.Thread.Sleep(10);
+				}
+			}while(pStopWatch.ElapsedMilliseconds <= 10000);
+
+			ret = RpcErrors.DllResponseTimeOut;
+
+			return ret;
+		}
+
+		private bool CheckResponseHeader(byte[] pRequest, byte[] pResponse)
+		{
+			bool bRetVal = false;
+			if (pRequest.Length > 7)
+			{
+				if (pRequest[3] == pResponse[3] &&
+					pRequest[4] == pResponse[4])
+				{
+					bRetVal = true;
+				}
+			}
+			return bRetVal;
+		}
+
+		private RpcErrors SendRequest(byte[] pRequestCmd, out RpcResponse pResponse)
+		{
+			RpcErrors ret = RpcErrors.RpcOK;
+			pResponse = null;
+
+			byte[] rpcResponse = null;
+			try
+			{
+                System.Diagnostics.Stopwatch pStopWatch = new System.Diagnostics.Stopwatch();
+                pStopWatch.Start();
+
+				rpcResponse = mWebClient.UploadData(mUri, pRequestCmd);
+
+                pStopWatch.Stop();
+                Int64 timems = pStopWatch.ElapsedMilliseconds;
+
+				if (!CheckResponseHeader(pRequestCmd, rpcResponse))
+				{
+					ret = RpcErrors.DllInvalidResponseData;
+				}
+				else
+				{
+					pResponse = new RpcResponse(RpcBuilder, rpcResponse);
+					ret = pResponse.Status;
+				}
+			}
+			catch (Exception Ex)
+			{
+                string err = Ex.Message;
+				ret = RpcErrors.DllSendRequestFailed;
+			}
+			return ret;
+		}
+
+        private RpcErrors SendRpc(byte[] pRequestCmd, out RpcResponse pResponse)
+        {
+            pResponse = null;
+            RpcResponse response = null;
+            SendRequest(pRequestCmd, out response);
+            if (response == null)
+            {
+                SendRequest(pRequestCmd, out response);
+            }
+            return GetResponse(out pResponse);
+        }
+	}
+}
