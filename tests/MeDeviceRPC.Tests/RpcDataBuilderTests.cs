@@ -37,6 +37,8 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC.Tests
 
             Assert.Equal(RpcErrors.RpcOK, mBuilder.CheckResponseData(request, new byte[] { 0x00, 0x0A, 0x00, 0x10, 0x01, 0x00, 0x41, 0x00, 0x34, 0x12 }));
             Assert.Equal(RpcErrors.DllInvalidResponseData, mBuilder.CheckResponseData(request, new byte[] { 0x00, 0x08, 0x00, 0x10, 0x01, 0x00, 0x41, 0x00 }));
+            Assert.Equal(RpcErrors.DllInvalidReturnedRequestId, mBuilder.CheckResponseData(request, new byte[] { 0x00, 0x0A, 0x00, 0x11, 0x01, 0x00, 0x41, 0x00, 0x34, 0x12 }));
+            Assert.Equal(RpcErrors.DllInvalidReturnedModifier, mBuilder.CheckResponseData(request, new byte[] { 0x00, 0x0A, 0x00, 0x10, 0x02, 0x00, 0x41, 0x00, 0x34, 0x12 }));
         }
 
         [Fact]

@@ -225,7 +225,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 
             if (pRequestData[this.mRpcModifierPos] != pResponseData[this.mResponseRpcModifierPos])
             {
-                this.mErrCode = RpcErrors.DllInvalidReturnedRequestId;
+                this.mErrCode = RpcErrors.DllInvalidReturnedModifier;
                 return this.ErrCode;
             }
 
