@@ -47,6 +47,18 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC.Tests
         }
 
         [Fact]
+        public void SendRequestSendsTheFrameOfIdAndModifier()
+        {
+            RpcResponse response;
+            mRpc.Authenticate(mUrl);
+            mRpc.EnterTestMode();
+
+            Assert.Equal(RpcErrors.RpcOK, mRpc.SendRequest(0x10, 0x03, null, out response));
+            Assert.Equal(42, response.AsUInt16());
+            Assert.Equal(RpcErrors.TestNotSupported, mRpc.SendRequest(0x7F, 0x00, null, 1000, out response));
+        }
+
+        [Fact]
         public void DeviceRefusesTestModeBeforeAuthentication()
         {
             Assert.Equal(RpcErrors.RpcOK, mRpc.Authenticate(mUrl));

@@ -222,8 +222,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 											uint pMaxResponseTime, 
 											out RpcResponse pResponse)
 		{
-			pResponse = null;
-			return RpcErrors.RpcOK;
+			return this.SendRpc(this.RpcBuilder.EncodeData(pRequestId, pModifier, pData), out pResponse);
 		}
 
 		public override RpcErrors SendRequest(byte pRequestId, 
@@ -231,8 +230,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 											byte[] pData, 
 											out RpcResponse pResponse)
 		{
-			pResponse = null;
-			return RpcErrors.RpcOK;
+			return this.SendRpc(this.RpcBuilder.EncodeData(pRequestId, pModifier, pData), out pResponse);
 		}
 
 		private RpcErrors GetResponse(out RpcResponse pResponse)
