@@ -49,18 +49,17 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC.Stubs
         {
             while (mListener.IsListening)
             {
-                HttpListenerContext context;
                 try
                 {
-                    context = mListener.GetContext();
+                    HttpListenerContext context = mListener.GetContext();
+                    MemoryStream frame = new MemoryStream();
+                    context.Request.InputStream.CopyTo(frame);
+                    context.Response.Close(Answer(frame.ToArray()), true);
                 }
                 catch (Exception)
                 {
-                    return;
+                    // the listener was stopped while a frame was under way
                 }
-                MemoryStream frame = new MemoryStream();
-                context.Request.InputStream.CopyTo(frame);
-                context.Response.Close(Answer(frame.ToArray()), false);
             }
         }
 
