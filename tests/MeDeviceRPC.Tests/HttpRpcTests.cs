@@ -47,6 +47,12 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC.Tests
         }
 
         [Fact]
+        public void AuthenticateFailsWhenNoDeviceAnswers()
+        {
+            Assert.Equal(RpcErrors.DllGetResponseExceptionError, mRpc.Authenticate(FreeUrl()));
+        }
+
+        [Fact]
         public void SendRequestSendsTheFrameOfIdAndModifier()
         {
             RpcResponse response;

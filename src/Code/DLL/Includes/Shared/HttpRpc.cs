@@ -198,6 +198,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 			catch (Exception Ex)
 			{
 				string Err = Ex.Message;
+				ret = RpcErrors.DllGetResponseExceptionError;
 			}
 			return ret;
 		}
