@@ -49,7 +49,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC.Tests
         [Fact]
         public void AuthenticateFailsWhenNoDeviceAnswers()
         {
-            Assert.Equal(RpcErrors.DllGetResponseExceptionError, mRpc.Authenticate(FreeUrl()));
+            Assert.Equal(RpcErrors.DllSendRequestFailed, mRpc.Authenticate(FreeUrl()));
         }
 
         [Fact]

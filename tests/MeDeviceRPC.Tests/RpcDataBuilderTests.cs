@@ -55,6 +55,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC.Tests
             Assert.Equal(Units.mVA, response.Unit);
             Assert.Equal(Measures.Voltage, response.Measure);
             Assert.Equal(0x1234, response.AsUInt16());
+            Assert.Equal(40000, new RpcResponse(mBuilder, new byte[] { 0x00, 0x0A, 0x00, 0x10, 0x02, 0x00, 0x61, 0x00, 0x40, 0x9C }).AsUInt16());
 
             RpcResponse text = new RpcResponse(mBuilder, new byte[] { 0x00, 0x0A, 0x00, 0x20, 0x00, 0x08, 0x02, 0x00, 0x4F, 0x4B });
             Assert.Equal(RpcErrors.NotInTestmode, text.Status);

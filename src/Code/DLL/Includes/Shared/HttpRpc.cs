@@ -121,11 +121,11 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
             return System.Text.Encoding.Default.GetString(bytes, 0, bytes.Length);
         }
 
-        public short AsUInt16()
+        public ushort AsUInt16()
         {
             byte[] bytes = new byte[mResponseData.Length - mRpcDataBuilder.mResponseHeaderLength];
             Array.Copy(mResponseData, mRpcDataBuilder.mResponseHeaderLength, bytes, 0, bytes.Length);
-            return BitConverter.ToInt16(bytes, 0);
+            return BitConverter.ToUInt16(bytes, 0);
         }
 
     }
@@ -320,10 +320,14 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
         {
             pResponse = null;
             RpcResponse response = null;
-            SendRequest(pRequestCmd, out response);
+            RpcErrors ret = SendRequest(pRequestCmd, out response);
             if (response == null)
             {
-                SendRequest(pRequestCmd, out response);
+                ret = SendRequest(pRequestCmd, out response);
+            }
+            if (response == null)
+            {
+                return ret;
             }
             return GetResponse(out pResponse);
         }
