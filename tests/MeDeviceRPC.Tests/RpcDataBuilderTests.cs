@@ -45,7 +45,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC.Tests
         public void RpcResponseReadsHeaderAndData()
         {
             // DataDef 0x65: DataType UInt16, factor 10^1, Unit mVA, Measure Voltage
-            RpcResponse response = new RpcResponse(mBuilder, new byte[] { 0x00, 0x0A, 0x00, 0x10, 0x01, 0x00, 0x65, 0x00, 0x34, 0x12 });
+            RpcResponse response = new RpcResponse(mBuilder, new byte[] { 0x00, 0x0A, 0x00, 0x10, 0x01, 0x00, 0x65, 0x00, 0x40, 0x9C });
 
             Assert.Equal(RpcErrors.RpcOK, response.Status);
             Assert.Equal(0x10, response.RequestId);
@@ -54,8 +54,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC.Tests
             Assert.Equal(10, response.ConversionFactor);
             Assert.Equal(Units.mVA, response.Unit);
             Assert.Equal(Measures.Voltage, response.Measure);
-            Assert.Equal(0x1234, response.AsUInt16());
-            Assert.Equal(40000, new RpcResponse(mBuilder, new byte[] { 0x00, 0x0A, 0x00, 0x10, 0x02, 0x00, 0x61, 0x00, 0x40, 0x9C }).AsUInt16());
+            Assert.Equal(40000, response.AsUInt16());
 
             RpcResponse text = new RpcResponse(mBuilder, new byte[] { 0x00, 0x0A, 0x00, 0x20, 0x00, 0x08, 0x02, 0x00, 0x4F, 0x4B });
             Assert.Equal(RpcErrors.NotInTestmode, text.Status);
