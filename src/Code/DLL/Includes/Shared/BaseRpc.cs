@@ -25,7 +25,6 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 		public static string GetDllVersion()
 		{
 			System.Reflection.AssemblyInformationalVersionAttribute attribute = System.Attribute.GetCustomAttribute(System.Reflection.Assembly.GetExecutingAssembly(), typeof(System.Reflection.AssemblyInformationalVersionAttribute)) as System.Reflection.AssemblyInformationalVersionAttribute;
-			string userDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 			return attribute.InformationalVersion;
 		}
 	}

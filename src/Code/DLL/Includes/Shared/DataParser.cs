@@ -16,13 +16,11 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
                 erg = "Datei [" + pFileName + "] nicht gefunden!";
                 return erg;
             }
-            string profile_name;
             try
             {
                 mDoc = new XmlDocument();
                 mDoc.XmlResolver = null;
                 mDoc.Load(pFileName);
-                profile_name = Path.GetFileNameWithoutExtension(pFileName);
             }
             catch (Exception e)
             {

@@ -195,9 +195,8 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 					return ret;
 				}
 			}
-			catch (Exception Ex)
+			catch (Exception)
 			{
-				string Err = Ex.Message;
 				ret = RpcErrors.DllGetResponseExceptionError;
 			}
 			return ret;
@@ -290,13 +289,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 			byte[] rpcResponse = null;
 			try
 			{
-                System.Diagnostics.Stopwatch pStopWatch = new System.Diagnostics.Stopwatch();
-                pStopWatch.Start();
-
 				rpcResponse = mWebClient.UploadData(mUri, pRequestCmd);
-
-                pStopWatch.Stop();
-                Int64 timems = pStopWatch.ElapsedMilliseconds;
 
 				if (!CheckResponseHeader(pRequestCmd, rpcResponse))
 				{
@@ -308,9 +301,8 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 					ret = pResponse.Status;
 				}
 			}
-			catch (Exception Ex)
+			catch (Exception)
 			{
-                string err = Ex.Message;
 				ret = RpcErrors.DllSendRequestFailed;
 			}
 			return ret;

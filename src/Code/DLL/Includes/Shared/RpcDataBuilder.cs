@@ -47,13 +47,9 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 
         public RpcDataBuilder()
         {
-            string dllDir = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath);
-            string pStructDefFilePath = dllDir + @"\Config" + @"\RPCDataStructDefine.xml";
-
             mDataParser = new DataParser();
 
             System.Reflection.Assembly oAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            string[] resourceNames = oAssembly.GetManifestResourceNames();
             StreamReader reader = new StreamReader(oAssembly.GetManifestResourceStream("MeDeviceRPC.StructDef.xml"));
             if (mDataParser.Load(reader) != string.Empty)
             {
