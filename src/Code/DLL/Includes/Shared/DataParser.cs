@@ -31,10 +31,10 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
             return erg;
         }
 
-        public string Load(StreamReader pResouceStreamReader)
+        public string Load(StreamReader pResourceStreamReader)
         {
-            string erg = pResouceStreamReader.ReadToEnd();
-            pResouceStreamReader.Close();
+            string erg = pResourceStreamReader.ReadToEnd();
+            pResourceStreamReader.Close();
             mDoc.LoadXml(erg);
             return string.Empty;
         }
@@ -58,8 +58,8 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
                 
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(mDoc.NameTable);
                 nsmgr.AddNamespace("ns", ns);
-                XmlNode mp = pParentNode.SelectSingleNode(pSearchPattern, nsmgr);
-                return mp;
+                XmlNode node = pParentNode.SelectSingleNode(pSearchPattern, nsmgr);
+                return node;
             }
             catch (Exception)
             {
@@ -74,10 +74,10 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
                 String ns = mDoc.DocumentElement.GetNamespaceOfPrefix(string.Empty);
                 XmlNamespaceManager nsmgr = new XmlNamespaceManager(mDoc.NameTable);
                 nsmgr.AddNamespace("ns", ns);
-                XmlNode mp = pParentNode.SelectSingleNode(pSearchPattern, nsmgr);
-                if (mp != null)
+                XmlNode node = pParentNode.SelectSingleNode(pSearchPattern, nsmgr);
+                if (node != null)
                 {
-                    return mp.InnerText;
+                    return node.InnerText;
                 }
                 return string.Empty;
             }

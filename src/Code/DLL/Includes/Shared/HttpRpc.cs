@@ -16,13 +16,13 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 
         private byte GetBitValue(byte pByteData, byte pBitPos, byte pBitLength)
         {
-            byte pFilter = (byte)0;
+            byte filter = (byte)0;
             byte pData = mResponseData[mRpcDataBuilder.mResponseDataDefPos];
             for (int i = pBitPos; i < (pBitPos + pBitLength); i++)
             {
-                pFilter += (byte)Math.Pow(2, i);
+                filter += (byte)Math.Pow(2, i);
             }
-            return (byte)(pData & pFilter);
+            return (byte)(pData & filter);
         }
 
         public RpcDataTypes DataType 
@@ -108,10 +108,10 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
             } 
         }
 
-        public RpcResponse(RpcDataBuilder pRpcDataBuilder, byte[] pResponsedata)
+        public RpcResponse(RpcDataBuilder pRpcDataBuilder, byte[] pResponseData)
         {
             mRpcDataBuilder = pRpcDataBuilder;
-            mResponseData = pResponsedata;
+            mResponseData = pResponseData;
         }
 
         public string AsString()
@@ -175,20 +175,20 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 			try
 			{
 				byte[] randomNoCmd = this.RpcBuilder.BuildRpcCommand("RandomNo", null);
-				RpcResponse randomrResponse;
-				ret = SendRpc(randomNoCmd, out randomrResponse);
+				RpcResponse randomResponse;
+				ret = SendRpc(randomNoCmd, out randomResponse);
 				if (ret == RpcErrors.RpcOK)
 				{
-					byte[] randomNo = new byte[randomrResponse.ResponseData.Length - this.RpcBuilder.RpcResponseHeaderLength];
-					for (int i = this.RpcBuilder.RpcResponseHeaderLength; i < randomrResponse.ResponseData.Length; i++)
+					byte[] randomNo = new byte[randomResponse.ResponseData.Length - this.RpcBuilder.RpcResponseHeaderLength];
+					for (int i = this.RpcBuilder.RpcResponseHeaderLength; i < randomResponse.ResponseData.Length; i++)
 					{
-						randomNo[i - this.RpcBuilder.RpcResponseHeaderLength] = (byte)~(randomrResponse.ResponseData[i]);
+						randomNo[i - this.RpcBuilder.RpcResponseHeaderLength] = (byte)~(randomResponse.ResponseData[i]);
 					}
-					RpcResponse pResponse = null;
+					RpcResponse inverseResponse = null;
 					List<byte> inverseRandomCmd = new List<byte>(RpcBuilder.BuildRpcCommand("InverseRandomNo", null));
 					inverseRandomCmd.AddRange(randomNo);
 					inverseRandomCmd[1] = (byte)inverseRandomCmd.ToArray().Length;
-					ret = SendRpc(inverseRandomCmd.ToArray(), out pResponse);
+					ret = SendRpc(inverseRandomCmd.ToArray(), out inverseResponse);
 				}
 				else
 				{
@@ -238,8 +238,8 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 			pResponse = null;
 			RpcErrors ret = RpcErrors.RpcOK;
 			byte[] responseData = null;
-			System.Diagnostics.Stopwatch pStopWatch = new System.Diagnostics.Stopwatch();
-			pStopWatch.Start();
+			System.Diagnostics.Stopwatch stopWatch = new System.Diagnostics.Stopwatch();
+			stopWatch.Start();
 
 			do
 			{
@@ -260,7 +260,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 					}
 					System.Threading.Thread.Sleep(10);
 				}
-			}while(pStopWatch.ElapsedMilliseconds <= 10000);
+			}while(stopWatch.ElapsedMilliseconds <= 10000);
 
 			ret = RpcErrors.DllResponseTimeOut;
 

@@ -148,16 +148,16 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 
         private ushort GetCmdResponseDatalength(byte pRequestId, byte pModifier)
         {
-            ushort pDataLength = 0;
+            ushort dataLength = 0;
             string requestId = "0x" + pRequestId.ToString("X2");
             string modifier = "0x" + pModifier.ToString("X2");
             string xpath = "//ns:RPCDescription/ns:RPC-Commands/ns:Command[@RequestId='" + requestId + "' and @Modifier='" + modifier + "']/ns:ResponseData";
             XmlNode node = mDataParser.SelectSingleNode(mDataParser.mDoc.DocumentElement, xpath);
             if (node != null)
             {
-                pDataLength = Convert.ToUInt16(mDataParser.GetAttrValue(node, "Length").Replace("0x", string.Empty), 16);
+                dataLength = Convert.ToUInt16(mDataParser.GetAttrValue(node, "Length").Replace("0x", string.Empty), 16);
             }
-            return pDataLength;
+            return dataLength;
         }
 
         public byte[] BuildRpcCommand(string pCmdName, byte[] pData)
@@ -225,8 +225,8 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
                 return this.ErrCode;
             }
 
-            ushort pDataLength = GetCmdResponseDatalength(pResponseData[this.mResponseRpcRequestIdPos], pResponseData[this.mResponseRpcModifierPos]);
-            if ((pResponseData.Length - this.mResponseHeaderLength) != pDataLength)
+            ushort dataLength = GetCmdResponseDatalength(pResponseData[this.mResponseRpcRequestIdPos], pResponseData[this.mResponseRpcModifierPos]);
+            if ((pResponseData.Length - this.mResponseHeaderLength) != dataLength)
             {
                 this.mErrCode = RpcErrors.DllInvalidResponseData;
                 return this.mErrCode;
@@ -265,10 +265,10 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
                 foreach (XmlNode item in param)
                 {
                     byte requestId = Convert.ToByte(mDataParser.GetAttrValue(item, "RequestId").Replace("0x", string.Empty), 16);
-                    byte modifer = Convert.ToByte(mDataParser.GetAttrValue(item, "Modifier").Replace("0x", string.Empty), 16);
+                    byte modifier = Convert.ToByte(mDataParser.GetAttrValue(item, "Modifier").Replace("0x", string.Empty), 16);
                     byte[] paramValue = StringToBytes(mDataParser.GetAttrValue(item, "ParamValue"));
                     string itemName = mDataParser.GetAttrValue(item, "Name");
-                    byte[] request = EncodeData(requestId, modifer, paramValue);
+                    byte[] request = EncodeData(requestId, modifier, paramValue);
                     pCommands.Add(itemName, request);
                 }
             }
