@@ -9,20 +9,19 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
         private RpcDataBuilder mRpcDataBuilder = null;
         private byte[] mResponseData = null;
 
-        public RpcErrors Status { get { return (RpcErrors)Enum.Parse(typeof(RpcErrors), mResponseData[mRpcDataBuilder.mResponseStatusPos].ToString()); } }
+        public RpcErrors Status { get { return (RpcErrors)mResponseData[mRpcDataBuilder.mResponseStatusPos]; } }
         public byte RequestId { get { return mResponseData[mRpcDataBuilder.mResponseRpcRequestIdPos]; } }
         public byte Modifier { get { return mResponseData[mRpcDataBuilder.mResponseRpcModifierPos]; } }
         public byte[] ResponseData { get { return mResponseData; } }
 
         private byte GetBitValue(byte pByteData, byte pBitPos, byte pBitLength)
         {
-            byte filter = (byte)0;
-            byte pData = mResponseData[mRpcDataBuilder.mResponseDataDefPos];
+            byte filter = 0;
             for (int i = pBitPos; i < (pBitPos + pBitLength); i++)
             {
                 filter += (byte)Math.Pow(2, i);
             }
-            return (byte)(pData & filter);
+            return (byte)(pByteData & filter);
         }
 
         public RpcDataTypes DataType 
@@ -187,7 +186,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 					RpcResponse inverseResponse = null;
 					List<byte> inverseRandomCmd = new List<byte>(RpcBuilder.BuildRpcCommand("InverseRandomNo", null));
 					inverseRandomCmd.AddRange(randomNo);
-					inverseRandomCmd[1] = (byte)inverseRandomCmd.ToArray().Length;
+					inverseRandomCmd[1] = (byte)inverseRandomCmd.Count;
 					ret = SendRpc(inverseRandomCmd.ToArray(), out inverseResponse);
 				}
 				else
@@ -255,7 +254,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 					}
 					if (responseData[5] != (byte)RpcErrors.RpcBusy)
 					{
-						ret = (RpcErrors)Enum.ToObject(typeof(RpcErrors), responseData[5]);
+						ret = (RpcErrors)responseData[5];
 						return ret;
 					}
 					System.Threading.Thread.Sleep(10);
