@@ -186,7 +186,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 					RpcResponse inverseResponse = null;
 					List<byte> inverseRandomCmd = new List<byte>(RpcBuilder.BuildRpcCommand("InverseRandomNo", null));
 					inverseRandomCmd.AddRange(randomNo);
-					inverseRandomCmd[1] = (byte)inverseRandomCmd.Count;
+					inverseRandomCmd[RpcBuilder.mRpcTotalLengthPos + 1] = (byte)inverseRandomCmd.Count;
 					ret = SendRpc(inverseRandomCmd.ToArray(), out inverseResponse);
 				}
 				else
@@ -247,14 +247,14 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 
 				if (responseData.Length > 0)
 				{
-					if (responseData.Length < 8)
+					if (responseData.Length < this.RpcBuilder.RpcResponseHeaderLength)
 					{
 						ret = RpcErrors.DllInvalidResponseData;
 						return ret;
 					}
-					if (responseData[5] != (byte)RpcErrors.RpcBusy)
+					if (responseData[this.RpcBuilder.mResponseStatusPos] != (byte)RpcErrors.RpcBusy)
 					{
-						ret = (RpcErrors)responseData[5];
+						ret = (RpcErrors)responseData[this.RpcBuilder.mResponseStatusPos];
 						return ret;
 					}
 					System.Threading.Thread.Sleep(10);
@@ -269,10 +269,10 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
 		private bool CheckResponseHeader(byte[] pRequest, byte[] pResponse)
 		{
 			bool bRetVal = false;
-			if (pRequest.Length > 7)
+			if (pRequest.Length >= RpcBuilder.RpcRequestHeaderLength)
 			{
-				if (pRequest[3] == pResponse[3] &&
-					pRequest[4] == pResponse[4])
+				if (pRequest[RpcBuilder.mRpcRequestIdPos] == pResponse[RpcBuilder.mResponseRpcRequestIdPos] &&
+					pRequest[RpcBuilder.mRpcModifierPos] == pResponse[RpcBuilder.mResponseRpcModifierPos])
 				{
 					bRetVal = true;
 				}

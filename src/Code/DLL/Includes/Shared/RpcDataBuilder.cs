@@ -189,7 +189,7 @@ namespace com.valvinix.rnd.tools.dll.MeDeviceRPC
             }
 
             byte[] tmpLength = BitConverter.GetBytes((short)encodedData.Length);
-            if (encodedData.Length <= 0x7FFF)
+            if (encodedData.Length <= short.MaxValue)
             {
                 encodedData[this.mRpcTotalLengthPos] = tmpLength[1];
                 encodedData[this.mRpcTotalLengthPos + 1] = tmpLength[0];
